@@ -7,7 +7,7 @@ namespace BrinoVia
 {
     public class M400MK1Downloader : BaseDownloader
     {
-        public M400MK1Downloader(SerialPort comPort) : base(comPort)
+        public M400MK1Downloader(System.IO.Ports.SerialPort comPort) : base(comPort)
         {
             this._csvData.AddSchemaField("TESTNUMBER", "Test Number", "");
             this._csvData.AddSchemaField("RANGE", "Range", "");
@@ -396,14 +396,14 @@ namespace BrinoVia
                         last = iTest;
                         lastDP_ = DP;
                     }
-                    iLower = Math.Round(Math.Abs(iLower - candidate2), 5);
+                    double lowerDiff = Math.Round(Math.Abs(iLower - candidate2), 5);
                     iHigher = Math.Round(Math.Abs(last - candidate2), 5);
-                    if (iLower > iHigher)
+                    if (lowerDiff > iHigher)
                     {
                         result = last;
                         this.insulationDP = lastDP_;
                     }
-                    else if (iHigher > iLower)
+                    else if (iHigher > lowerDiff)
                     {
                         result = iLower;
                         this.insulationDP = lastI;
@@ -582,14 +582,14 @@ namespace BrinoVia
                         lastDP_ = DP;
                     }
 
-                    insLower = Math.Round(Math.Abs(insLower - candidate2), 5);
+                    double lowerDiff = Math.Round(Math.Abs(insLower - candidate2), 5);
                     insHigher = Math.Round(Math.Abs(last - candidate2), 5);
-                    if (insLower > insHigher)
+                    if (lowerDiff > insHigher)
                     {
                         result = last;
                         this.insulationDP = lastDP_;
                     }
-                    else if (insHigher > insLower)
+                    else if (insHigher > lowerDiff)
                     {
                         result = insLower;
                         this.insulationDP = lastI;

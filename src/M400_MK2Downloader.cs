@@ -54,7 +54,7 @@ namespace BrinoVia
             _csvData.AddSchemaField("BVERSION", "BT Version", "");
         }
 
-        public virtual string startMessage
+        public override string startMessage
         {
             get { return "Switch instrument to PC Mode..."; }
         }

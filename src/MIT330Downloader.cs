@@ -18,7 +18,7 @@ namespace BrinoVia
         /// Class constructor to build MIT330 downloader, including CSV layout
         /// </summary>
         /// <param name="comPort">Serial Port for Dalleno</param>
-        public MIT330Downloader(SerialPort comPort)
+        public MIT330Downloader(System.IO.Ports.SerialPort comPort)
             : base(comPort)
         {
             // Create the schema - multiple schemas could be generated depending on results returned

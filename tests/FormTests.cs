@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace BrinoVia.Tests
+{
+    /// <summary>
+    /// The main window, driven through its controls
+    /// </summary>
+    public class FormTests
+    {
+        const string bluetooth = @"SYSTEM\CurrentControlSet\Enum\BTHENUM\BrinoViaTest";
+        const string ti = @"SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\BrinoViaTest";
+        const string settings = @"Software\BrinoVia";
+
+        public static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
+        }
+
+        public static FrmUI Start()
+        {
+            var form = new FrmUI();
+            form.Show();
+            return form;
+        }
+
+        [Fact]
+        public void StartListsInstrumentsAndPortsWithTheirFlags()
+        {
+            using (new RegistryRestore(Registry.LocalMachine, bluetooth))
+            using (new RegistryRestore(Registry.LocalMachine, ti))
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(bluetooth + @"\Port\Device Parameters"))
+                    key.SetValue("PortName", "com7");
+                using (var key = Registry.LocalMachine.CreateSubKey(ti + @"\Device Parameters"))
+                    key.SetValue("PortName", "COM8");
+                using (var form = Start())
+                {
+                    var ports = Find<ComboBox>(form, "cboPort").Items.Cast<object>().Select(p => p.ToString()).ToList();
+
+                    Assert.Equal(new[] { "MIT430 + MIT485 (series 1)", "MIT430/2, MIT485/2 + MIT2500", "MIT330 (To be used with TI driver)" },
+                        Find<ComboBox>(form, "cboInstrument").Items.Cast<object>().Select(i => i.ToString()));
+                    Assert.Equal(127, ports.Count);
+                    Assert.Equal(new[] { "COM1", "COM7 (Bluetooth)", "COM8 (TI)", "COM127" },
+                        new[] { ports[0], ports[6], ports[7], ports[126] });
+                    Assert.Equal(typeof(FrmUI).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion,
+                        Find<Label>(form, "lblVersion").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void PortIsRememberedPerInstrument()
+        {
+            using (new RegistryRestore(Registry.CurrentUser, settings))
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(settings, false);
+                using (var form = Start())
+                {
+                    var instrument = Find<ComboBox>(form, "cboInstrument");
+                    var port = Find<ComboBox>(form, "cboPort");
+                    instrument.SelectedIndex = 0;
+                    port.SelectedIndex = 6;
+                    Assert.Equal("COM7", Registry.GetValue(@"HKEY_CURRENT_USER\" + settings, "MIT430 + MIT485 (series 1) port", null));
+
+                    instrument.SelectedIndex = 1;
+                    Assert.Equal(-1, port.SelectedIndex);
+                    instrument.SelectedIndex = 0;
+                    Assert.Equal("COM7", port.Text);
+                }
+                using (var form = Start())
+                {
+                    Find<ComboBox>(form, "cboInstrument").SelectedIndex = 0;
+                    Assert.Equal("COM7", Find<ComboBox>(form, "cboPort").Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void DownloadSavesTheNextNewDownloadFileInDownloads()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            using (new RegistryRestore(Registry.CurrentUser, settings))
+            using (var port = InstrumentPort.Instrument("mk1"))
+            using (var form = Start())
+            {
+                Environment.SetEnvironmentVariable("HOME", port.folder);
+                try
+                {
+                    Find<ComboBox>(form, "cboInstrument").SelectedIndex = 0;
+                    Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
+                    Find<Button>(form, "cmdDownload").PerformClick();
+                    Find<Button>(form, "cmdDownload").PerformClick();
+                }
+                finally { Environment.SetEnvironmentVariable("HOME", home); }
+
+                string[] first = File.ReadAllLines(Path.Combine(port.folder, "Downloads", "New Download 1.csv"));
+                Assert.Equal(7, first.Length);
+                Assert.StartsWith("\"1\",\"MOhm, 500V\",\"INS\"", first[1]);
+                Assert.Equal(first, File.ReadAllLines(Path.Combine(port.folder, "Downloads", "New Download 2.csv")));
+                Assert.Equal("Finished", Find<Label>(form, "lblInfo").Text);
+                Assert.Equal("Download", Find<Button>(form, "cmdDownload").Text);
+            }
+        }
+    }
+}
