@@ -171,7 +171,7 @@ namespace BrinoVia
             SetInfo("Detecting...");
 
             bool detected = false;
-            while (!detected && comPort.IsOpen)
+            while (!detected && comPort.IsOpen && !userAbortRequest)
             {
                 try
                 {

@@ -148,7 +148,7 @@ namespace BrinoVia
             Delay(1);
             SetInfo("Detecting...");
             bool detecting = true;
-            while (detecting)
+            while (detecting && !userAbortRequest)
             {
                 // Send start command
                 try

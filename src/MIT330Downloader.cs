@@ -86,7 +86,7 @@ namespace BrinoVia
 
             bool looping = true;
 
-            while (looping && comPort.IsOpen)
+            while (looping && comPort.IsOpen && !userAbortRequest)
             {
                 // First send the command to test if this is an MIT330/2
                 try

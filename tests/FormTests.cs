@@ -107,5 +107,87 @@ namespace BrinoVia.Tests
                 Assert.Equal("Download", Find<Button>(form, "cmdDownload").Text);
             }
         }
+
+        [Fact]
+        public void CancelWhileTheInstrumentDoesNotAnswerEndsTheDownload()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            using (new RegistryRestore(Registry.CurrentUser, settings))
+            using (var port = new InstrumentPort("SYSTEM:cat > /dev/null"))
+            using (var form = Start())
+            using (var timer = new Timer { Interval = 2000 })
+            {
+                var button = Find<Button>(form, "cmdDownload");
+                string textWhileDownloading = null;
+                timer.Tick += (sender, args) =>
+                {
+                    timer.Stop();
+                    textWhileDownloading = button.Text;
+                    button.PerformClick();
+                };
+                Environment.SetEnvironmentVariable("HOME", port.folder);
+                try
+                {
+                    for (int instrument = 0; instrument < 3; instrument++)
+                    {
+                        Find<ComboBox>(form, "cboInstrument").SelectedIndex = instrument;
+                        Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
+                        timer.Start();
+                        button.PerformClick();
+
+                        Assert.Equal("Cancel", textWhileDownloading);
+                        Assert.Equal("Cancelled", Find<Label>(form, "lblInfo").Text);
+                        Assert.Equal("Download", button.Text);
+                    }
+                }
+                finally { Environment.SetEnvironmentVariable("HOME", home); }
+                Assert.False(Directory.Exists(Path.Combine(port.folder, "Downloads")));
+            }
+        }
+
+        [Fact]
+        public void NoInstrumentPortOrResultsShowsNoDataAndWritesNoFile()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            string empty = Path.GetTempFileName();
+            File.WriteAllLines(empty, new[] { "MIT485 v2.01", "101123456", "" });
+            using (new RegistryRestore(Registry.CurrentUser, settings))
+            using (var port = InstrumentPort.Instrument("mk1", empty))
+            using (var form = Start())
+            {
+                var instrument = Find<ComboBox>(form, "cboInstrument");
+                var ports = Find<ComboBox>(form, "cboPort");
+                var info = Find<Label>(form, "lblInfo");
+                var button = Find<Button>(form, "cmdDownload");
+                Environment.SetEnvironmentVariable("HOME", port.folder);
+                try
+                {
+                    button.PerformClick();
+                    Assert.Equal("No Data!", info.Text);
+
+                    instrument.SelectedIndex = 0;
+                    ports.SelectedIndex = -1;
+                    info.Text = "";
+                    button.PerformClick();
+                    Assert.Equal("No Data!", info.Text);
+
+                    ports.SelectedIndex = 8;
+                    info.Text = "";
+                    button.PerformClick();
+                    Assert.Equal("No Data!", info.Text);
+
+                    ports.SelectedIndex = 4;
+                    info.Text = "";
+                    button.PerformClick();
+                    Assert.Equal("No Data!", info.Text);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("HOME", home);
+                    File.Delete(empty);
+                }
+                Assert.False(Directory.Exists(Path.Combine(port.folder, "Downloads")));
+            }
+        }
     }
 }
