@@ -12,7 +12,7 @@ namespace BrinoVia.Tests
     /// </summary>
     public class DownloadTests
     {
-        public static System.IO.Ports.SerialPort Port()
+        static System.IO.Ports.SerialPort Port()
         {
             return new System.IO.Ports.SerialPort
             {
@@ -21,16 +21,20 @@ namespace BrinoVia.Tests
             };
         }
 
-        public static List<string> Download(BaseDownloader driver, List<string> status)
+        /// <summary>
+        /// DownloadCSV from the instrument stand-in in a mode, with its example data or a data file
+        /// </summary>
+        static List<string> Download(BaseDownloader driver, string mode, List<string> status, string dataFile = null)
         {
             driver.SetInfoEvent += (sender, args) => status.Add(args.msg);
-            return driver.DownloadCSV(new BrinoVia.SerialPort(5, InstrumentPort.name));
+            using (InstrumentPort.Instrument(mode, dataFile))
+                return driver.DownloadCSV(new BrinoVia.SerialPort(5, InstrumentPort.name));
         }
 
         /// <summary>
         /// The cell of a CSV line under a heading of the header line
         /// </summary>
-        public static string Cell(List<string> lines, int row, string heading)
+        static string Cell(List<string> lines, int row, string heading)
         {
             string[] headings = lines[0].Trim('"').Split(new[] { "\",\"" }, StringSplitOptions.None);
             return lines[row].Trim('"').Split(new[] { "\",\"" }, StringSplitOptions.None)[Array.IndexOf(headings, heading)];
@@ -40,9 +44,7 @@ namespace BrinoVia.Tests
         public void Mk1DownloadDecodesEachRecord()
         {
             var status = new List<string>();
-            List<string> lines;
-            using (InstrumentPort.Instrument("mk1"))
-                lines = Download(new M400MK1Downloader(Port()), status);
+            List<string> lines = Download(new M400MK1Downloader(Port()), "mk1", status);
 
             Assert.Equal(7, lines.Count);
             Assert.Equal("152", Cell(lines, 1, "T1 M Ohms"));
@@ -60,11 +62,8 @@ namespace BrinoVia.Tests
         [Fact]
         public void Mk2DownloadDecodesEachBlock()
         {
-            var status = new List<string>();
-            List<string> lines;
             BaseDownloader driver = new M400MK2Downloader(Port());
-            using (InstrumentPort.Instrument("mk2"))
-                lines = Download(driver, status);
+            List<string> lines = Download(driver, "mk2", new List<string>());
 
             Assert.Equal("Switch instrument to PC Mode...", driver.startMessage);
             Assert.Equal(6, lines.Count);
@@ -83,10 +82,7 @@ namespace BrinoVia.Tests
         [Fact]
         public void Mit330DownloadGivesOneRowPerCircuit()
         {
-            var status = new List<string>();
-            List<string> lines;
-            using (InstrumentPort.Instrument("mit330"))
-                lines = Download(new MIT330Downloader(Port()), status);
+            List<string> lines = Download(new MIT330Downloader(Port()), "mit330", new List<string>());
 
             Assert.Equal(3, lines.Count);
             Assert.Equal(">299", Cell(lines, 1, "Insulation Resistance L-E MOhm"));
@@ -125,8 +121,7 @@ namespace BrinoVia.Tests
             File.WriteAllLines(dataFile, data);
             try
             {
-                using (InstrumentPort.Instrument("mk2", dataFile))
-                    lines = Download(new M400MK2Downloader(Port()), status);
+                lines = Download(new M400MK2Downloader(Port()), "mk2", status, dataFile);
             }
             finally { File.Delete(dataFile); }
 

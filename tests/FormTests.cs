@@ -17,12 +17,12 @@ namespace BrinoVia.Tests
         const string ti = @"SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\BrinoViaTest";
         const string settings = @"Software\BrinoVia";
 
-        public static T Find<T>(Form form, string name) where T : Control
+        static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true)[0];
         }
 
-        public static FrmUI Start()
+        static FrmUI Start()
         {
             var form = new FrmUI();
             form.Show();
@@ -84,20 +84,14 @@ namespace BrinoVia.Tests
         [Fact]
         public void DownloadSavesTheNextNewDownloadFileInDownloads()
         {
-            string home = Environment.GetEnvironmentVariable("HOME");
             using (new RegistryRestore(Registry.CurrentUser, settings))
             using (var port = InstrumentPort.Instrument("mk1"))
             using (var form = Start())
             {
-                Environment.SetEnvironmentVariable("HOME", port.folder);
-                try
-                {
-                    Find<ComboBox>(form, "cboInstrument").SelectedIndex = 0;
-                    Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
-                    Find<Button>(form, "cmdDownload").PerformClick();
-                    Find<Button>(form, "cmdDownload").PerformClick();
-                }
-                finally { Environment.SetEnvironmentVariable("HOME", home); }
+                Find<ComboBox>(form, "cboInstrument").SelectedIndex = 0;
+                Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
+                Find<Button>(form, "cmdDownload").PerformClick();
+                Find<Button>(form, "cmdDownload").PerformClick();
 
                 string[] first = File.ReadAllLines(Path.Combine(port.folder, "Downloads", "New Download 1.csv"));
                 Assert.Equal(7, first.Length);
@@ -111,7 +105,6 @@ namespace BrinoVia.Tests
         [Fact]
         public void CancelWhileTheInstrumentDoesNotAnswerEndsTheDownload()
         {
-            string home = Environment.GetEnvironmentVariable("HOME");
             using (new RegistryRestore(Registry.CurrentUser, settings))
             using (var port = new InstrumentPort("SYSTEM:cat > /dev/null"))
             using (var form = Start())
@@ -125,22 +118,17 @@ namespace BrinoVia.Tests
                     textWhileDownloading = button.Text;
                     button.PerformClick();
                 };
-                Environment.SetEnvironmentVariable("HOME", port.folder);
-                try
+                for (int instrument = 0; instrument < 3; instrument++)
                 {
-                    for (int instrument = 0; instrument < 3; instrument++)
-                    {
-                        Find<ComboBox>(form, "cboInstrument").SelectedIndex = instrument;
-                        Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
-                        timer.Start();
-                        button.PerformClick();
+                    Find<ComboBox>(form, "cboInstrument").SelectedIndex = instrument;
+                    Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
+                    timer.Start();
+                    button.PerformClick();
 
-                        Assert.Equal("Cancel", textWhileDownloading);
-                        Assert.Equal("Cancelled", Find<Label>(form, "lblInfo").Text);
-                        Assert.Equal("Download", button.Text);
-                    }
+                    Assert.Equal("Cancel", textWhileDownloading);
+                    Assert.Equal("Cancelled", Find<Label>(form, "lblInfo").Text);
+                    Assert.Equal("Download", button.Text);
                 }
-                finally { Environment.SetEnvironmentVariable("HOME", home); }
                 Assert.False(Directory.Exists(Path.Combine(port.folder, "Downloads")));
             }
         }
@@ -148,46 +136,32 @@ namespace BrinoVia.Tests
         [Fact]
         public void NoInstrumentPortOrResultsShowsNoDataAndWritesNoFile()
         {
-            string home = Environment.GetEnvironmentVariable("HOME");
             string empty = Path.GetTempFileName();
             File.WriteAllLines(empty, new[] { "MIT485 v2.01", "101123456", "" });
-            using (new RegistryRestore(Registry.CurrentUser, settings))
-            using (var port = InstrumentPort.Instrument("mk1", empty))
-            using (var form = Start())
+            try
             {
-                var instrument = Find<ComboBox>(form, "cboInstrument");
-                var ports = Find<ComboBox>(form, "cboPort");
-                var info = Find<Label>(form, "lblInfo");
-                var button = Find<Button>(form, "cmdDownload");
-                Environment.SetEnvironmentVariable("HOME", port.folder);
-                try
+                using (new RegistryRestore(Registry.CurrentUser, settings))
+                using (var port = InstrumentPort.Instrument("mk1", empty))
+                using (var form = Start())
                 {
+                    var info = Find<Label>(form, "lblInfo");
+                    var button = Find<Button>(form, "cmdDownload");
                     button.PerformClick();
                     Assert.Equal("No Data!", info.Text);
 
-                    instrument.SelectedIndex = 0;
-                    ports.SelectedIndex = -1;
-                    info.Text = "";
-                    button.PerformClick();
-                    Assert.Equal("No Data!", info.Text);
-
-                    ports.SelectedIndex = 8;
-                    info.Text = "";
-                    button.PerformClick();
-                    Assert.Equal("No Data!", info.Text);
-
-                    ports.SelectedIndex = 4;
-                    info.Text = "";
-                    button.PerformClick();
-                    Assert.Equal("No Data!", info.Text);
+                    Find<ComboBox>(form, "cboInstrument").SelectedIndex = 0;
+                    // No port, then COM9 with nothing behind it, then COM5 with no stored results
+                    foreach (int portIndex in new[] { -1, 8, 4 })
+                    {
+                        Find<ComboBox>(form, "cboPort").SelectedIndex = portIndex;
+                        info.Text = "";
+                        button.PerformClick();
+                        Assert.Equal("No Data!", info.Text);
+                    }
+                    Assert.False(Directory.Exists(Path.Combine(port.folder, "Downloads")));
                 }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("HOME", home);
-                    File.Delete(empty);
-                }
-                Assert.False(Directory.Exists(Path.Combine(port.folder, "Downloads")));
             }
+            finally { File.Delete(empty); }
         }
     }
 }

@@ -12,8 +12,9 @@ using Xunit;
 namespace BrinoVia.Tests
 {
     /// <summary>
-    /// A pseudo-terminal named COM5 in a scratch folder, made the current folder, that socat joins
-    /// to a command: the instrument stand-in, or one that answers nothing
+    /// A pseudo-terminal named COM5 in a scratch folder, made the current folder and HOME (so the
+    /// Downloads folder is there), that socat joins to a command: the instrument stand-in, or one
+    /// that answers nothing
     /// </summary>
     sealed class InstrumentPort : IDisposable
     {
@@ -21,6 +22,7 @@ namespace BrinoVia.Tests
         public static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string folder = Path.Combine(Path.GetTempPath(), "brinovia-" + Guid.NewGuid().ToString("N"));
         readonly string previousFolder = Environment.CurrentDirectory;
+        readonly string previousHome = Environment.GetEnvironmentVariable("HOME");
         readonly Process socat;
 
         /// <summary>
@@ -37,6 +39,7 @@ namespace BrinoVia.Tests
         {
             Directory.CreateDirectory(folder);
             Environment.CurrentDirectory = folder;
+            Environment.SetEnvironmentVariable("HOME", folder);
             socat = Process.Start(new ProcessStartInfo("socat",
                 "PTY,link=" + name + ",raw,echo=0 \"" + address + "\"") { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(name); i++) Thread.Sleep(50);
@@ -47,6 +50,7 @@ namespace BrinoVia.Tests
             if (!socat.HasExited) socat.Kill();
             socat.WaitForExit();
             Environment.CurrentDirectory = previousFolder;
+            Environment.SetEnvironmentVariable("HOME", previousHome);
             Directory.Delete(folder, true);
         }
     }
