@@ -304,7 +304,7 @@ namespace BrinoVia
             while (comPort.BytesToRead > 0 && safetyCounter < 4096)
             {
                 int nb = comPort.BytesToRead;
-                if (nb > buf.Length) { nb = buf.Length; }
+                if (nb > buf.Length - buf.bufSize) { nb = buf.Length - buf.bufSize; }
                 buf.bufSize += comPort.Read(buf.buffer, buf.bufSize, nb);
                 safetyCounter++;
             }

@@ -59,6 +59,8 @@ namespace BrinoVia
         {
             List<string> lines = new List<string>();
             string line = "";
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[2];
 
             for (int i = 0; i < _bufSize; i++)
             {
@@ -76,7 +78,7 @@ namespace BrinoVia
                         break;
 
                     default:
-                        line += Encoding.UTF8.GetString(_buffer, i, 1);
+                        line += new string(chars, 0, decoder.GetChars(_buffer, i, 1, chars, 0));
                         // A final line without a line feed is kept only when the last byte is an
                         // ordinary character, not 0 or 13.
                         if (i == (_bufSize - 1))

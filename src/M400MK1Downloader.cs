@@ -384,6 +384,10 @@ namespace BrinoVia
                                 iTest += 1;
                                 DP = 0;
                             }
+                            else
+                            {
+                                break;
+                            }
                             if (iTest <= candidate2)
                             {
                                 iLower = iTest;
@@ -493,7 +497,7 @@ namespace BrinoVia
                             testVal += 0.01;
                             DP = 2;
                         }
-                        else if (testVal <= 9.99)
+                        else if (testVal <= 99.9)
                         {
                             testVal += 0.1;
                             DP = 1;

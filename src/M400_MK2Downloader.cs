@@ -114,6 +114,7 @@ namespace BrinoVia
                             else
                             {
                                 retVal.Add("//// Corrupt Record \\\\");
+                                comPort.Write("n");
                             }
                         }
                     }
@@ -248,6 +249,7 @@ namespace BrinoVia
         private M400MK2Header DecodeHeader(string[] header)
         {
             M400MK2Header retVal = new M400MK2Header();
+            if (header.Length < 4) return retVal;
             retVal.DecodeModelVersion(header[0]);
             retVal.serial = header[1];
             retVal.dbversion = header[2];
@@ -666,7 +668,7 @@ namespace BrinoVia
             private void ConvertUnit(string csvUnit)
             {
                 // Extract any Mathematical symbols from resultValue, then convert to csvUnit and re-append to resultValue
-                Regex re = new Regex(@"^\D");
+                Regex re = new Regex(@"^[^\d.]");
                 string prefix = "";
                 string retVal = "";
                 if (!(resultUnit.Equals(csvUnit)))
@@ -768,9 +770,9 @@ namespace BrinoVia
                                     case "µF":
                                         retVal = resultValue; break;
                                     case "nF":
-                                        retVal = KConvert(1); break;
+                                        retVal = KConvert(-1); break;
                                     case "mF":
-                                        retVal = KConvert(2); break;
+                                        retVal = KConvert(1); break;
                                     default:
                                         break;
                                 }
@@ -823,6 +825,15 @@ namespace BrinoVia
                                 {
                                     case "nF/m":
                                     case "nF/ft":
+                                        retVal = KConvert(1); break;
+                                }
+                                break;
+                            case "kft":
+                            case "km":
+                                switch (resultUnit)
+                                {
+                                    case "ft":
+                                    case "m":
                                         retVal = KConvert(-1); break;
                                 }
                                 break;

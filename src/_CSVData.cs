@@ -101,7 +101,7 @@ namespace BrinoVia
                 = new System.Text.RegularExpressions.Regex(@"^.+\sv", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
             model = rHasVersion.Replace(testerValue, "");
-            firmwareVersion = rJustVersion.Replace(testerValue, "");
+            firmwareVersion = rJustVersion.IsMatch(testerValue) ? rJustVersion.Replace(testerValue, "") : "";
         }
 
     }

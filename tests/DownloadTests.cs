@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
+using System.Threading;
 using Xunit;
 
 namespace BrinoVia.Tests
@@ -128,6 +129,23 @@ namespace BrinoVia.Tests
             Assert.Equal(2, lines.Count);
             Assert.Equal("1", Cell(lines, 1, "Test Number"));
             Assert.Contains(" - Timeout", status[status.Count - 1]);
+        }
+
+        [Fact]
+        public void Mk2ReplyOfFewerThanFourLinesIsNoMeterAndDetectingGoesOnUntilCancel()
+        {
+            var driver = new M400MK2Downloader(Port());
+            List<string> lines;
+            string dataFile = Path.GetTempFileName();
+            File.WriteAllLines(dataFile, new[] { "MIT430/2 v1.10", "101654321" });
+            try
+            {
+                using (new Timer(state => driver.userAbortRequest = true, null, 3000, Timeout.Infinite))
+                    lines = Download(driver, "mk2", new List<string>(), dataFile);
+            }
+            finally { File.Delete(dataFile); }
+
+            Assert.Empty(lines);
         }
     }
 }

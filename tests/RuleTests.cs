@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using ResultItem = BrinoVia.M400MK2Result.M400MK2ResultItem;
 
@@ -52,6 +53,10 @@ namespace BrinoVia.Tests
             Assert.Equal("3330", Mk1(12, 4, 3333e6f).t1);
             Assert.Equal(">100000", Mk1(12, 4, 2e11f).t1);
             Assert.Equal("50.5", Mk1(15, 4, 1e6f, 50.54f).t1V);
+            Assert.Equal("12.3", Mk1(12, 4, 12.34e6f).t1);
+            var overCurrent = Task.Run(() => Mk1(12, 4, 0.2e6f, 505, 2.5e-3f).t1I);
+            Assert.True(overCurrent.Wait(10000), "a current over 2000 µA never finished");
+            Assert.Equal("2000", overCurrent.Result);
 
             var pi = Mk1(11, 1, 1250e6f, 1021, 2730e6f, 1024, 0.82e-6f, 0.37e-6f);
             Assert.Equal(new[] { "PI", "1250", "2730", "0.82", "0.37", "2.18" }, new[] { pi.testType, pi.t1, pi.t2, pi.t1I, pi.t2I, pi.pi });
@@ -72,6 +77,12 @@ namespace BrinoVia.Tests
             Assert.Equal(new[] { "CAPFTDIST", "1.5" }, new[] {
                 new ResultItem(15, 0, 0xFF, 4, (int)M400MK2TestType.CAPACITANCE, 3).csvField,
                 new ResultItem(15, 0, 0xFF, 4, (int)M400MK2TestType.CAPACITANCE, 3).resultValue });
+            Assert.Equal("450", new ResultItem(45, 0, 0xFE, 2, (int)M400MK2TestType.RESISTANCE, 1).resultValue);
+            Assert.Equal("0.0215", new ResultItem(215, 0, 0xFF, 1, (int)M400MK2TestType.CAPACITANCE, 1).resultValue);
+            Assert.Equal("1500", new ResultItem(15, 0, 0xFF, 2, (int)M400MK2TestType.CAPACITANCE, 4).resultValue);
+            Assert.Equal(new[] { "CAPMDIST", "1.25" }, new[] {
+                new ResultItem(0xE2, 4, 0, 1, (int)M400MK2TestType.CAPACITANCE, 3).csvField,
+                new ResultItem(0xE2, 4, 0, 1, (int)M400MK2TestType.CAPACITANCE, 3).resultValue });
 
             var dar = new ResultItem(131, 0, 0xFE, 1, (int)M400MK2TestType.DAR, 1);
             Assert.Equal(new[] { "DAR", "1.31" }, new[] { dar.csvField, dar.resultValue });
