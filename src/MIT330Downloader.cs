@@ -127,10 +127,11 @@ namespace BrinoVia
                     {
                         string l = ReadNextLine();
                         
-                        if (l.Equals("All results downloaded"))
+                        if (l.Equals("All results downloaded") || userAbortRequest)
                             break;
                         
                         rawData.Add(l);
+                        System.Windows.Forms.Application.DoEvents();
                     }
                 }
             }

@@ -134,6 +134,34 @@ namespace BrinoVia.Tests
         }
 
         [Fact]
+        public void CancelWhileTheMit330StopsBeforeItsEndLineEndsTheDownload()
+        {
+            // Answers i with the header and s with one line, then sends nothing more
+            string script = Path.GetTempFileName();
+            File.WriteAllText(script, "head -c 1 >/dev/null; printf 'i\\r\\nInstrument: MIT330\\r\\nSoftware version: 1.02\\r\\n"
+                + "Serial Number: 101987654\\r\\n'; head -c 1 >/dev/null; printf 's\\r\\nTest Number: 1\\r\\n'; sleep 60\n");
+            try
+            {
+                using (new RegistryRestore(Registry.CurrentUser, settings))
+                using (var port = new InstrumentPort("SYSTEM:sh " + script))
+                using (var form = Start())
+                using (var timer = new Timer { Interval = 6000 })
+                {
+                    var button = Find<Button>(form, "cmdDownload");
+                    timer.Tick += (sender, args) => { timer.Stop(); button.PerformClick(); };
+                    Find<ComboBox>(form, "cboInstrument").SelectedIndex = 2;
+                    Find<ComboBox>(form, "cboPort").SelectedIndex = 4;
+                    timer.Start();
+                    button.PerformClick();
+
+                    Assert.Equal("Cancelled", Find<Label>(form, "lblInfo").Text);
+                    Assert.False(Directory.Exists(Path.Combine(port.folder, "Downloads")));
+                }
+            }
+            finally { File.Delete(script); }
+        }
+
+        [Fact]
         public void NoInstrumentPortOrResultsShowsNoDataAndWritesNoFile()
         {
             string empty = Path.GetTempFileName();
