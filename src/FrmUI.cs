@@ -70,7 +70,7 @@ namespace BrinoVia
         private void RefreshPorts()
         {
             List<String> bluePorts = BluetoothAPI.GetBluePorts();
-            List<String> tPort = TIUSBAPI.GetTIPorts();
+            List<String> tiPorts = TIUSBAPI.GetTIPorts();
 
             cboPort.Items.Clear(); 
            
@@ -80,7 +80,7 @@ namespace BrinoVia
             {
                 SerialPort p = new SerialPort(i, "COM" + i.ToString());
                 if (bluePorts.Contains(p.name)) p.isBluetooth = true;
-                if (tPort.Contains(p.name)) p.isTI = true;
+                if (tiPorts.Contains(p.name)) p.isTI = true;
                 cboPort.Items.Add(p);
             }
         }

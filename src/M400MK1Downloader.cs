@@ -346,17 +346,17 @@ namespace BrinoVia
             private string FormatCurrent(string strValue)
             {
                 double iTest = 0;
-                double iLower, iHigher;
+                double iLower, higherDiff;
                 double last = 9999999;
-                int lastI = -1, lastDP_ = -1;
+                int lowerDP = -1, higherDP = -1;
 
                 int DP = 0;
                 double result = 0;
-                double candidate2 = -1;
+                double candidate = -1;
 
-                if (double.TryParse(strValue, out candidate2))
+                if (double.TryParse(strValue, out candidate))
                 {
-                    if (candidate2 < 0.005)
+                    if (candidate < 0.005)
                     {
                         return "<0.01";
                     }
@@ -388,34 +388,34 @@ namespace BrinoVia
                             {
                                 break;
                             }
-                            if (iTest <= candidate2)
+                            if (iTest <= candidate)
                             {
                                 iLower = iTest;
-                                lastI = DP;
+                                lowerDP = DP;
                             }
 
                         }
-                        while (candidate2 > iTest);
+                        while (candidate > iTest);
 
                         last = iTest;
-                        lastDP_ = DP;
+                        higherDP = DP;
                     }
-                    double lowerDiff = Math.Round(Math.Abs(iLower - candidate2), 5);
-                    iHigher = Math.Round(Math.Abs(last - candidate2), 5);
-                    if (lowerDiff > iHigher)
+                    double lowerDiff = Math.Round(Math.Abs(iLower - candidate), 5);
+                    higherDiff = Math.Round(Math.Abs(last - candidate), 5);
+                    if (lowerDiff > higherDiff)
                     {
                         result = last;
-                        this.insulationDP = lastDP_;
+                        this.insulationDP = higherDP;
                     }
-                    else if (iHigher > lowerDiff)
+                    else if (higherDiff > lowerDiff)
                     {
                         result = iLower;
-                        this.insulationDP = lastI;
+                        this.insulationDP = lowerDP;
                     }
                     else
                     {
                         result = last;
-                        this.insulationDP = lastDP_;
+                        this.insulationDP = higherDP;
                     }
                 }
                 if (this.insulationDP < 0)
@@ -435,17 +435,16 @@ namespace BrinoVia
 
             private string FormatInsulation(string strValue)
             {
-                double candidate = 0;
-                double testVal, insLower, insHigher;
+                double testVal, insLower, higherDiff;
                 double last = 9999999;
-                int lastI = -1, lastDP_ = -1;
+                int lowerDP = -1, higherDP = -1;
                 int DP = 0;
                 double result = 0;
-                double candidate2 = -1;
+                double candidate = -1;
 
-                if (double.TryParse(strValue, out candidate2))
+                if (double.TryParse(strValue, out candidate))
                 {
-                    if (candidate2 < 0)
+                    if (candidate < 0)
                     {
                         this.insulationDP = 0;
                         return ("<0");
@@ -471,14 +470,14 @@ namespace BrinoVia
                             break;
                     }
 
-                    if (candidate2 > last)
+                    if (candidate > last)
                     {
                         this.insulationDP = 0;
                         return (">" + last);
                     }
 
                     last = 0.01;
-                    if (candidate2 < 9.99)
+                    if (candidate < 9.99)
                         last = 0.01;
                     else last = 9.9;
 
@@ -571,37 +570,37 @@ namespace BrinoVia
                             capped = true;
                             break;
                         }
-                        if (testVal <= candidate2)
+                        if (testVal <= candidate)
                         {
                             insLower = testVal;
-                            lastI = DP;
+                            lowerDP = DP;
                         }
 
                     }
-                    while (candidate2 > testVal);
+                    while (candidate > testVal);
 
                     if (!capped)
                     {
                         last = testVal;
-                        lastDP_ = DP;
+                        higherDP = DP;
                     }
 
-                    double lowerDiff = Math.Round(Math.Abs(insLower - candidate2), 5);
-                    insHigher = Math.Round(Math.Abs(last - candidate2), 5);
-                    if (lowerDiff > insHigher)
+                    double lowerDiff = Math.Round(Math.Abs(insLower - candidate), 5);
+                    higherDiff = Math.Round(Math.Abs(last - candidate), 5);
+                    if (lowerDiff > higherDiff)
                     {
                         result = last;
-                        this.insulationDP = lastDP_;
+                        this.insulationDP = higherDP;
                     }
-                    else if (insHigher > lowerDiff)
+                    else if (higherDiff > lowerDiff)
                     {
                         result = insLower;
-                        this.insulationDP = lastI;
+                        this.insulationDP = lowerDP;
                     }
                     else
                     {
                         result = last;
-                        this.insulationDP = lastDP_;
+                        this.insulationDP = higherDP;
                     }
                 }
                 if (this.insulationDP < 0)

@@ -367,13 +367,13 @@ namespace BrinoVia
             public string resultUnit { get; set; }
             public string resultValue { get; set; }
 
-            public M400MK2ResultItem(byte b1, byte b2, byte b3, byte flags, int testTypeEnum, int resultIndex)
+            public M400MK2ResultItem(byte lowByte, byte highByte, byte exponentByte, byte flags, int testTypeEnum, int resultIndex)
             {
                 csvField = "";
-                int v = b1 + 256 * b2;
+                int v = lowByte + 256 * highByte;
                 resultValue = $"{v}";
-                int ex = b3;
-                if ((b3 & 0x80) > 0)
+                int ex = exponentByte;
+                if ((exponentByte & 0x80) > 0)
                 {
                     ex = -((ex ^ 0xff) + 1);
                 }
@@ -494,32 +494,32 @@ namespace BrinoVia
                     case (byte)M400MK2TestType.DAR:
                     case (byte)M400MK2TestType.PI:
                         {
-                            var color = "";
-                            if (testTypeEnum == (byte)M400MK2TestType.DAR) color = "DAR";
-                            if (testTypeEnum == (byte)M400MK2TestType.PI) color = "PI";
+                            var columnPrefix = "";
+                            if (testTypeEnum == (byte)M400MK2TestType.DAR) columnPrefix = "DAR";
+                            if (testTypeEnum == (byte)M400MK2TestType.PI) columnPrefix = "PI";
                             if (resultIndex == 1)
                             {
-                                retVal = color ?? "";
+                                retVal = columnPrefix;
                                 csvUnit = "";
                             }
                             if (resultIndex == 2)
                             {
-                                retVal = color + "R1";
+                                retVal = columnPrefix + "R1";
                                 csvUnit = "MR";
                             }
                             if (resultIndex == 3)
                             {
-                                retVal = color + "V1";
+                                retVal = columnPrefix + "V1";
                                 csvUnit = "V";
                             }
                             if (resultIndex == 4)
                             {
-                                retVal = color + "R2";
+                                retVal = columnPrefix + "R2";
                                 csvUnit = "MR";
                             }
                             if (resultIndex == 5)
                             {
-                                retVal = color + "V2";
+                                retVal = columnPrefix + "V2";
                                 csvUnit = "V";
                             }
                             break;

@@ -28,7 +28,7 @@ namespace BrinoVia
             /// Software version decode
             /// </summary>
             /// <param name="softwareValue">Software value from the device - this includes the string "Software version: "</param>
-            public void DecodeSofwareVersion(string softwareValue)
+            public void DecodeSoftwareVersion(string softwareValue)
             {
                 Regex prefix = new Regex(@"^Software version:\s", RegexOptions.IgnoreCase);
                 firmwareVersion = prefix.Replace(softwareValue, "");

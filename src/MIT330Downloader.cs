@@ -311,7 +311,7 @@ namespace BrinoVia
             var header = new MIT330Header();
 
             header.DecodeModelVersion(rawData[1]);
-            header.DecodeSofwareVersion(rawData[2]);
+            header.DecodeSoftwareVersion(rawData[2]);
             header.DecodeSerialNumber(rawData[3]);
 
             return header;
@@ -354,8 +354,8 @@ namespace BrinoVia
             /// <param name="value">Raw string from the tester</param>
             public MIT330ResultValue(String value)
             {
-                Regex digitsOnly = new Regex(@"^\d");
-                if (digitsOnly.IsMatch(value))
+                Regex startsWithDigit = new Regex(@"^\d");
+                if (startsWithDigit.IsMatch(value))
                 {
                     prefix = "";
                     stringRep = value;

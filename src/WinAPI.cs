@@ -47,11 +47,11 @@ namespace BrinoVia
         /// <param name="fileName">Full path to file</param>
         public static void ShowExplorerFile(string fileName)
         {
-            string Arguments = string.Format("/select, \"{0}\"", fileName);
-            ProcessStartInfo Info = new ProcessStartInfo();
-            Info.FileName = "explorer";
-            Info.Arguments = Arguments;
-            Process.Start(Info);
+            string arguments = string.Format("/select, \"{0}\"", fileName);
+            ProcessStartInfo info = new ProcessStartInfo();
+            info.FileName = "explorer";
+            info.Arguments = arguments;
+            Process.Start(info);
         }
     }
 }
