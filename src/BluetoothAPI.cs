@@ -18,7 +18,7 @@ namespace BrinoVia
                 foreach (var port in testerPorts)
                 {
                     string keyName = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Enum\BTHENUM\" + id + "\\" + port + "\\Device Parameters";
-                    Object val = Microsoft.Win32.Registry.GetValue(keyName, "PortName", "");
+                    Object val = Registry.GetValue(keyName, "PortName", "");
                     if (val is string && val.ToString().Length > 0) { blueports.Add(((string)val).ToUpper()); }
                 }
             }

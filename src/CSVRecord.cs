@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace BrinoVia
 {
@@ -95,10 +96,8 @@ namespace BrinoVia
 
         public virtual void DecodeModelVersion(string testerValue)
         {
-            System.Text.RegularExpressions.Regex rHasVersion
-                = new System.Text.RegularExpressions.Regex(@"\sv.+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            System.Text.RegularExpressions.Regex rJustVersion
-                = new System.Text.RegularExpressions.Regex(@"^.+\sv", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            Regex rHasVersion = new Regex(@"\sv.+$", RegexOptions.IgnoreCase);
+            Regex rJustVersion = new Regex(@"^.+\sv", RegexOptions.IgnoreCase);
 
             model = rHasVersion.Replace(testerValue, "");
             firmwareVersion = rJustVersion.IsMatch(testerValue) ? rJustVersion.Replace(testerValue, "") : "";

@@ -62,7 +62,7 @@ namespace BrinoVia
         private void FrmUI_Load(object sender, EventArgs e)
         {
             RefreshPorts();
-            lblVersion.Text = Application.ProductVersion.ToString();
+            lblVersion.Text = Application.ProductVersion;
         }
 
 

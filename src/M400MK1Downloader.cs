@@ -77,7 +77,7 @@ namespace BrinoVia
                                 //Volt Results
                                 this._csvData.SetValue("TRMSVOLT", result.TRMSVolt);
                                 this._csvData.SetValue("DCVOLT", result.DCVolt);
-                                this._csvData.SetValue("FREQ", result.freq); ;
+                                this._csvData.SetValue("FREQ", result.freq);
                                 this._csvData.SetValue("ACDC", result.ACDC);
 
                                 //Capacitance Results
@@ -178,8 +178,7 @@ namespace BrinoVia
             {
                 this._model = model.ToUpper();
                 bool overrange = false;
-                string rawValue = rawLine;
-                string[] values = rawValue.Split(',');
+                string[] values = rawLine.Split(',');
                 if (values.Length > 27)
                 {
                     testNumber = this.DecodeShort(values[0], values[1]);
@@ -655,13 +654,11 @@ namespace BrinoVia
                 {
                     if (result < 0.09995)
                     {
-                        var retVal = Math.Round(result, 4);
-                        return retVal.ToString();
+                        return Math.Round(result, 4).ToString();
                     }
                     else if (result < 0.9995)
                     {
-                        var retVal = Math.Round(result, 3);
-                        return retVal.ToString();
+                        return Math.Round(result, 3).ToString();
                     }
                     else if (result < 9.995)
                     {
@@ -678,13 +675,11 @@ namespace BrinoVia
             {
                 if (value < 9.995)
                 {
-                    var retVal = Math.Round(value, 2);
-                    return retVal.ToString();
+                    return Math.Round(value, 2).ToString();
                 }
                 else if (value < 99.95)
                 {
-                    var retVal = Math.Round(value, 1);
-                    return retVal.ToString();
+                    return Math.Round(value, 1).ToString();
                 }
                 else if (value < 999.5)
                 {
@@ -759,7 +754,7 @@ namespace BrinoVia
 
                 if (forceLastRes.HasValue)
                 {
-                    if (forceLastRes.GetValueOrDefault() && ((bool)forceLastRes))
+                    if (forceLastRes.GetValueOrDefault())
                     {
                         var rVal = Math.Round(value, this.lastDP);
                         if (Math.Abs(rVal) > 600)
@@ -814,8 +809,7 @@ namespace BrinoVia
                 {
                     if (Math.Abs(val) > cutoff)
                     {
-                        var resNum = Math.Round(val, dp2);
-                        val2 = resNum.ToString();
+                        val2 = Math.Round(val, dp2).ToString();
                         this.lastDP = dp2;
                     }
                     else
@@ -825,10 +819,10 @@ namespace BrinoVia
                     }
 
                     if (overRange.HasValue)
-                        if ((val > (double)overRange.GetValueOrDefault()) && overRange.HasValue)
+                        if (val > overRange.Value)
                             return (">" + overRange);
                     if (underRange.HasValue)
-                        if ((val < (double)underRange.GetValueOrDefault()) && underRange.HasValue)
+                        if (val < underRange.Value)
                             return ("<" + underRange);
                 }
                 return val2;

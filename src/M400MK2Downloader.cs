@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 namespace BrinoVia
@@ -59,9 +60,9 @@ namespace BrinoVia
             get { return "Switch instrument to PC Mode..."; }
         }
 
-        protected override System.Collections.Generic.List<string> HandleCommsRaw()
+        protected override List<string> HandleCommsRaw()
         {
-            var retVal = new System.Collections.Generic.List<string>();
+            var retVal = new List<string>();
             string[] headerInfo = new string[0];
 
             // Start communication
@@ -141,7 +142,7 @@ namespace BrinoVia
             return retVal;
         }
 
-        protected override BrinoVia.CSVData HandleCommsCSV()
+        protected override CSVData HandleCommsCSV()
         {
             M400MK2Header header = new M400MK2Header();
             _csvData.ClearRecords();

@@ -24,8 +24,6 @@ namespace BrinoVia
 
             foreach (string item in driverKeys)
             {
-                EnumKeys(@"SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\" + item);
-
                 // Keys contain child item driver description and a COM port - not sure how resistant to change this is...
                 var deviceNameKey = root + @"\SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\" + item + @"\Device Parameters";
                 var comPort = Registry.GetValue(deviceNameKey, "PortName", ""); //optional - you can set the default value to be returned by GetValue, if the value isn't found
