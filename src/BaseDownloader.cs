@@ -115,7 +115,7 @@ namespace BrinoVia
         {
             _error = "";
             List<string> lines = new List<string>();
-            int nRetries = 10;
+            int nRetries = maxRetries;
             while (!OpenPort(port))
             {
                 nRetries--;
@@ -141,7 +141,7 @@ namespace BrinoVia
         {
             _error = "";
             List<string> lines = new List<string>();
-            int nRetries = 10;
+            int nRetries = maxRetries;
             while (!OpenPort(port) && !userAbortRequest)
             {
                 nRetries--;

@@ -17,7 +17,7 @@ namespace BrinoVia
                 List<string> testerPorts = EnumKeys(@"SYSTEM\CurrentControlSet\Enum\BTHENUM\" + id);
                 foreach (var port in testerPorts)
                 {
-                    string keyName = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Enum\BTHENUM\" + id + "\\" + port + "\\Device Parameters";
+                    string keyName = root + @"\SYSTEM\CurrentControlSet\Enum\BTHENUM\" + id + "\\" + port + "\\Device Parameters";
                     Object val = Registry.GetValue(keyName, "PortName", "");
                     if (val is string && val.ToString().Length > 0) { blueports.Add(((string)val).ToUpper()); }
                 }

@@ -130,7 +130,7 @@ namespace BrinoVia
             if (buffer.bufSize == 25)
             {
                 byte checksum = 0;
-                for (int i = 0; i < 25; i++)
+                for (int i = 0; i < buffer.bufSize; i++)
                 {
                     checksum += buffer.buffer[i];
                 }
@@ -950,8 +950,8 @@ namespace BrinoVia
 
                 switch (testTypeEnum)
                 {
-                    case 1: // TRMS Voltage
-                    case 3: // AC Voltage
+                    case (byte)M400MK2TestType.TRMS_VOLTAGE:
+                    case (byte)M400MK2TestType.AC_VOLTAGE:
                         {
                             if (resultIndex == 1)
                             {
@@ -963,7 +963,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 2: // DC Voltage
+                    case (byte)M400MK2TestType.DC_VOLTAGE:
                         {
                             if (resultIndex == 1)
                             {
@@ -971,8 +971,8 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 4: // TRMS Current
-                    case 6: // AC Current
+                    case (byte)M400MK2TestType.TRMS_CURRENT:
+                    case (byte)M400MK2TestType.AC_CURRENT:
                         {
                             if (resultIndex == 1)
                             {
@@ -980,7 +980,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 5: // DC Current
+                    case (byte)M400MK2TestType.DC_CURRENT:
                         {
                             if (resultIndex == 1)
                             {
@@ -988,8 +988,8 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 7: // DAR
-                    case 8: // PI
+                    case (byte)M400MK2TestType.DAR:
+                    case (byte)M400MK2TestType.PI:
                         {
                             if (resultIndex == 1)
                             {
@@ -1013,7 +1013,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 9: // Timed Insulation
+                    case (byte)M400MK2TestType.TIMED_INSULATION:
                         {
                             if (resultIndex == 1)
                             {
@@ -1029,7 +1029,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 10: // Insulation
+                    case (byte)M400MK2TestType.INSULATION:
                         {
                             if (resultIndex == 1)
                             {
@@ -1045,7 +1045,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 11: // Resistance
+                    case (byte)M400MK2TestType.RESISTANCE:
                         {
                             if (resultIndex == 1)
                             {
@@ -1061,7 +1061,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 12: // Relative R
+                    case (byte)M400MK2TestType.RELATIVE_OHM:
                         {
                             if (resultIndex == 1)
                             {
@@ -1073,7 +1073,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 13: // Capacitance
+                    case (byte)M400MK2TestType.CAPACITANCE:
                         {
                             if (resultIndex == 1)
                             {
@@ -1093,8 +1093,8 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 14: // Stress Test
-                    case 15: // Super Stress Test
+                    case (byte)M400MK2TestType.STRESS_TEST:
+                    case (byte)M400MK2TestType.SUPER_STRESS_TEST:
                         {
                             if (resultIndex == 1)
                             {
@@ -1102,7 +1102,7 @@ namespace BrinoVia
                             }
                             break;
                         }
-                    case 16: // REN
+                    case (byte)M400MK2TestType.REN:
                         {
                             if (resultIndex == 1)
                             {
