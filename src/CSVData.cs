@@ -39,9 +39,9 @@ namespace BrinoVia
 
         public void ClearRecords()
         {
-            /// This one clears the records but not the format
-            /// Handy for repeated uploads of the same type
-            ///
+            // This one clears the records but not the format
+            // Handy for repeated uploads of the same type
+            //
             _records = new List<CSVRecord>();
             _currentRecord = null;
         }

@@ -111,8 +111,8 @@ namespace BrinoVia
 
                 if (lines.Count > 0)
                 {
-                    String download = WinAPI.GetDownloadsFolder();
-                    SaveFile saveFile = new SaveFile(download, "New Download", ".csv");
+                    String downloadsFolder = WinAPI.GetDownloadsFolder();
+                    SaveFile saveFile = new SaveFile(downloadsFolder, "New Download", ".csv");
                     // Explorer is shown only when the save reports success.
                     if (saveFile.SaveLines(lines)) WinAPI.ShowExplorerFile(saveFile.fileName);
                 }
